@@ -271,7 +271,7 @@ namespace CZItoTIFFConverter
             System.Drawing.Bitmap bitmapSource = null;
             // 8-bit data and the display-setting path are rendered through the display setting;
             // only raw data wider than 8 bits is copied directly.
-            if (convParams.ApplyDisplaySetting != DisplaySettingsFlags.Never || convParams.SrcCZIImageProps.ComponentBitcount == 8)
+            if (convParams.SrcCZIImageProps.ApplyDisplaySetting != DisplaySettingsFlags.Never || convParams.SrcCZIImageProps.ComponentBitcount == 8)
             {
                 var bitmapGammaBrightness = BitmapHelper.CreateBitmapSource(accessor, rectBounds, convParams.SrcCZIImageProps.SrcDisplaySetting, convParams.LevelScale);
                 bitmapSource = new System.Drawing.Bitmap(xSize, ySize, convParams.TransferBitmapProps.BmpPixelFormat);

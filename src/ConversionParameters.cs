@@ -122,6 +122,10 @@ namespace CZItoTIFFConverter
 
                     default: break;
                 }
+                // BrightfieldOnly applies the display setting to Bgr24 data only; every other
+                // type keeps its original values, as with Never.
+                if (ApplyDisplaySetting == DisplaySettingsFlags.BrightfieldOnly)
+                    ApplyDisplaySetting = SrcPixelType == PixelType.Bgr24 ? DisplaySettingsFlags.Always : DisplaySettingsFlags.Never;
 
                 // Resetting the data mapping drops the stored display curve, giving raw values;
                 // FluorescenceOnly does this just for Bgr24 data.
@@ -261,7 +265,7 @@ namespace CZItoTIFFConverter
             // Order matters: the bitmap props need the source pixel type, and the TIFF props need
             // the bitmap format.
             SrcCZIImageProps = new CZIImageProps(srcImg, fullBounds, ApplyDisplaySetting);
-            TransferBitmapProps = new BitmapProps(SrcCZIImageProps.SrcPixelType, ApplyDisplaySetting);
+            TransferBitmapProps = new BitmapProps(SrcCZIImageProps.SrcPixelType, SrcCZIImageProps.ApplyDisplaySetting);
             DestTiffImageProps = new TiffImageProps(TransferBitmapProps.BmpPixelFormat);
 
             prepared = true;
@@ -274,7 +278,7 @@ namespace CZItoTIFFConverter
         public void PrepareProps(ImageDocument srcImg, SubsetBounds bounds)
         {
             SrcCZIImageProps = new CZIImageProps(srcImg, bounds, ApplyDisplaySetting);
-            TransferBitmapProps = new BitmapProps(SrcCZIImageProps.SrcPixelType, ApplyDisplaySetting);
+            TransferBitmapProps = new BitmapProps(SrcCZIImageProps.SrcPixelType, SrcCZIImageProps.ApplyDisplaySetting);
             DestTiffImageProps = new TiffImageProps(TransferBitmapProps.BmpPixelFormat);
 
             prepared = true;

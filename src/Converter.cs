@@ -20,7 +20,8 @@ namespace CZItoTIFFConverter
     {
         Never = 0,
         Always = 2,
-        FluorescenceOnly = 4
+        FluorescenceOnly = 4,
+        BrightfieldOnly = 8
     }
     
     /// <summary>

@@ -500,8 +500,8 @@ namespace CZItoTIFFConverter
         }
 
         /// <summary>
-        /// Combines the two display-setting switches. BF comes from ApplyDisplaySettingBF. FL is on
-        /// unless OriginalFL is set, so the default options give FL.
+        /// Combines the two display-setting switches. BrightfieldOnly comes from ApplyDisplaySettingBF.
+        /// FluorescenceOnly is on unless OriginalFL is set, so the default options give it.
         /// </summary>
         [XmlIgnore]
         public DisplaySettingsFlags DisplaySetting
@@ -513,12 +513,12 @@ namespace CZItoTIFFConverter
                     if (this.ApplyDisplaySettingFL)
                         l_setting = DisplaySettingsFlags.Always;
                     else
-                        l_setting = DisplaySettingsFlags.BF;
+                        l_setting = DisplaySettingsFlags.BrightfieldOnly;
                 }
                 else
                 {
                     if (this.ApplyDisplaySettingFL)
-                        l_setting = DisplaySettingsFlags.FL;
+                        l_setting = DisplaySettingsFlags.FluorescenceOnly;
                     else
                         l_setting = DisplaySettingsFlags.Never;
                 }
