@@ -500,8 +500,8 @@ namespace CZItoTIFFConverter
         }
 
         /// <summary>
-        /// Combines the two display-setting switches. BrightfieldOnly comes from ApplyDisplaySettingBF.
-        /// FluorescenceOnly is on unless OriginalFL is set, so the default options give it.
+        /// Combines the two display-setting switches. BF comes from ApplyDisplaySettingBF. FL is on
+        /// unless OriginalFL is set, so the default options give FL.
         /// </summary>
         [XmlIgnore]
         public DisplaySettingsFlags DisplaySetting
