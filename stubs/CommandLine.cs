@@ -121,8 +121,7 @@ namespace CommandLine
             ParserState state = Fill(verbOptions, args.Skip(1).ToList());
             if (state.Errors.Count > 0)
             {
-                PropertyInfo stateProperty = verbOptions.GetType().GetProperties()
-                    .FirstOrDefault(p => p.GetCustomAttribute<ParserStateAttribute>() != null);
+                PropertyInfo stateProperty = FindProperty<ParserStateAttribute>(verbOptions);
                 if (stateProperty != null)
                 {
                     stateProperty.SetValue(verbOptions, state);
@@ -137,6 +136,11 @@ namespace CommandLine
         private static MethodInfo FindMethod<T>(object target) where T : Attribute
         {
             return target.GetType().GetMethods().First(m => m.GetCustomAttribute<T>() != null);
+        }
+
+        internal static PropertyInfo FindProperty<T>(object target) where T : Attribute
+        {
+            return target.GetType().GetProperties().FirstOrDefault(p => p.GetCustomAttribute<T>() != null);
         }
 
         private static ParserState Fill(object target, List<string> args)
@@ -230,8 +234,7 @@ namespace CommandLine.Text
 
         public string RenderParsingErrorsText(object options, int indent)
         {
-            PropertyInfo stateProperty = options.GetType().GetProperties()
-                .FirstOrDefault(p => p.GetCustomAttribute<ParserStateAttribute>() != null);
+            PropertyInfo stateProperty = Parser.FindProperty<ParserStateAttribute>(options);
             var state = stateProperty == null ? null : (IParserState)stateProperty.GetValue(options);
             if (state == null)
             {
