@@ -141,8 +141,8 @@ namespace CZItoTIFFConverter
             }
         }
         /// <summary>
-        /// The scene extent covers only full-resolution sub-blocks (Scale 1); the +1 makes the
-        /// result one pixel wider than the span from the smallest start to the largest end.
+        /// The scene extent covers only full-resolution sub-blocks (Scale 1): the span from the
+        /// smallest start to the largest end.
         /// </summary>
         public int SceneSizeX(int scene)
         {
@@ -165,7 +165,7 @@ namespace CZItoTIFFConverter
             }
             // If no sub-block matches, the int.MinValue and int.MaxValue start values remain and
             // the subtraction overflows.
-            return (maxPosX - minPosX + 1);
+            return (maxPosX - minPosX);
         }
         public int SceneSizeY(int scene)
         {
@@ -186,7 +186,7 @@ namespace CZItoTIFFConverter
                     maxPosY = Math.Max(maxPosY, b.Bounds.StartY + b.Bounds.SizeY);
                 }
             }
-            return (maxPosY - minPosY + 1);
+            return (maxPosY - minPosY);
         }
         public int SceneStartX(int scene)
         {

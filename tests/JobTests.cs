@@ -39,11 +39,11 @@ namespace CZItoTIFFConverter.Tests
 
             Assert.Equal(8, Directory.GetFiles(folder).Length);
             Image scene0 = ReadTiff(Path.Combine(folder, "fluorescence_S0C0Z1.tif"));
-            Assert.Equal(new[] { 97, 33 }, new[] { scene0.Width, scene0.Height });
+            Assert.Equal(new[] { 96, 32 }, new[] { scene0.Width, scene0.Height });
             // Z 1 adds 20: raw 40 + 20 + 20 = 80.
             Near(136, scene0.At(40, 10));
             Image scene1 = ReadTiff(Path.Combine(folder, "fluorescence_S1C0Z0.tif"));
-            Assert.Equal(new[] { 49, 33 }, new[] { scene1.Width, scene1.Height });
+            Assert.Equal(new[] { 48, 32 }, new[] { scene1.Width, scene1.Height });
             // The file starts at x 128, y 48 of the document.
             Near(96, scene1.At(12, 12));
         }
