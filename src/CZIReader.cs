@@ -325,6 +325,7 @@ namespace CZItoTIFFConverter
                     tempBitmap.Dispose();
                 }
                 bitmapGammaBrightness = null;
+                accessor.Dispose();
             }
             else
             {
@@ -334,10 +335,10 @@ namespace CZItoTIFFConverter
                 Int32Rect ImageRect = new Int32Rect(xPos, yPos, xSize, ySize);
                 Int32Rect BufferRect = new Int32Rect(0, 0, xSize, ySize);
 
-                // The stride passed is width times bytes per pixel, which assumes rows with no
-                // padding in the locked bitmap.
+                // The locked bitmap's own stride is passed, since its rows are padded to four
+                // bytes.
                 accessor.CopyPixelsToBuffer(rectBounds, ImageRect,
-                    bitmapData.Scan0, bitmapData.Width * bitmapData.Height * convParams.TransferBitmapProps.BytesPerPixel, bitmapData.Width * convParams.TransferBitmapProps.BytesPerPixel,
+                    bitmapData.Scan0, bitmapData.Height * bitmapData.Stride, bitmapData.Stride,
                     convParams.SrcCZIImageProps.SrcPixelType,
                     BufferRect, BufferRect, null, BoundsOrigin.Default);
 

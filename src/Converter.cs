@@ -54,7 +54,8 @@ namespace CZItoTIFFConverter
 
         /// <summary>
         /// With async set, this returns at once and runs on a background task; callers must then
-        /// wait for Done rather than for the return.
+        /// wait for Done rather than for the return. If that conversion fails, Done is raised with
+        /// UnhandledExceptionEventArgs that hold the exception.
         /// </summary>
         public void Convert(bool async=false)
         {
@@ -64,7 +65,7 @@ namespace CZItoTIFFConverter
             }
             else
             {
-                Task.Factory.StartNew(InternalConvert);
+                Task.Factory.StartNew(InternalConvert).ContinueWith(t => OnDone(new UnhandledExceptionEventArgs(t.Exception, false)), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -170,12 +171,13 @@ namespace CZItoTIFFConverter
                     // basey.
                     tempWQ = new TileQueue.QueueMember(bmp, j * tileSize, i * tileSize);
                     // Back-pressure: once more than MaxQueueLength tiles are pending, reading
-                    // pauses until at most 20 remain. The queue is checked only every 20 s.
+                    // pauses until at most 20 remain. The queue is checked only every 20 s, and a
+                    // failure of the consumer is thrown here.
                     if (writeQ.Count > MaxQueueLength)
                     {
                         while (writeQ.Count > 20)
                         {
-                            Thread.Sleep(20000);
+                            writeQ.Consumer.Wait(20000);
                         }
                     }
                     writeQ.Enqueue(tempWQ);
@@ -195,10 +197,10 @@ namespace CZItoTIFFConverter
             Stopwatch stopWatch = new Stopwatch();
             stopWatch.Start();
             // The file is closed only after the consumer has written every tile. It is polled
-            // every 5 s.
+            // every 5 s at most, and a failure of the consumer is thrown here.
             while ((writeQ.Tiles.Count > 0) || (!writeQ.AllWritten))
             {
-                System.Threading.Thread.Sleep(5000);
+                writeQ.Consumer.Wait(5000);
             }
             writer.Close();
             stopWatch.Stop();
@@ -245,13 +247,14 @@ namespace CZItoTIFFConverter
                     if (boundsQueue.Count > 0)
                     {
 
-                        // Each task gets its own reader, so no reader is shared between threads.
+                        // Each task gets its own reader, so no reader is shared between threads; the
+                        // task disposes it once its file is written.
                         CZIReader tempReader=new CZIReader(fileName);
                         tempReader.MaxReadQueueLenght = MaxReaderQueueLength;
                         // The bounds are copied into a loop-local variable so that each lambda
                         // captures its own value.
                         Zeiss.Micro.Imaging.SubsetBounds tempBounds=boundsQueue.Dequeue();
-                        thingsToDo.Add(Task.Factory.StartNew(() => CreateTiff(tempReader, tempBounds, splitScenes, applyDisplaySetting)));
+                        thingsToDo.Add(Task.Factory.StartNew(() => { CreateTiff(tempReader, tempBounds, splitScenes, applyDisplaySetting); tempReader.Dispose(); }));
                         
                     }
                 }

@@ -33,6 +33,9 @@ namespace CZItoTIFFConverter
         private BlockingCollection<QueueMember> tiles;
 
         public bool AllWritten=false;
+
+        // The consumer task; it ends faulted when the writer throws.
+        public Task Consumer;
         
         private TiffWriter writer;
 
@@ -74,7 +77,7 @@ namespace CZItoTIFFConverter
             {
                 return false;
             }
-            Task.Factory.StartNew(Write);
+            Consumer = Task.Factory.StartNew(Write);
 
             return true;
         }
@@ -86,10 +89,16 @@ namespace CZItoTIFFConverter
             // the queue is empty.
             foreach (var tile in tiles.GetConsumingEnumerable())
             {
-                writer.AddTile(tile.bmp, tile.xPos, tile.yPos);
-                // The bitmap is disposed after writing, so producers must not touch a tile once it
-                // has been enqueued.
-                tile.Dispose();
+                try
+                {
+                    writer.AddTile(tile.bmp, tile.xPos, tile.yPos);
+                }
+                finally
+                {
+                    // The bitmap is disposed after writing, so producers must not touch a tile
+                    // once it has been enqueued.
+                    tile.Dispose();
+                }
             }
             // True only once every tile has been written, as the loop above exits only after
             // adding is complete.

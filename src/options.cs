@@ -286,7 +286,10 @@ namespace CZItoTIFFConverter
                             break;
                         }
 
-                        // With exactly two pages the same rule is applied once, to the pair.
+                        // With exactly two pages the same rule is applied once, to the pair. A
+                        // Continue that added nothing can leave fewer, and then nothing is chained.
+                        if (Pages.Count < 2)
+                            break;
                         SubImageType big = Pages[1];
                         SubImageType small = Pages[0];
                         if (big != SubImageType.Label && big != SubImageType.SlidePreview && small != SubImageType.Label && small != SubImageType.SlidePreview)
@@ -733,11 +736,13 @@ namespace CZItoTIFFConverter
             // Unlike Deserialize, this reads a bare array root, and any error is thrown to the
             // caller.
             XmlSerializer ser = new XmlSerializer(typeof(CZItoTIFFOptions[]));
-            TextReader reader = new StreamReader(fileName);
-            object obj = ser.Deserialize(reader);
-            CZItoTIFFOptions[] Params = (CZItoTIFFOptions[])obj;
-            reader.Close();
-            return Params;
+            using (TextReader reader = new StreamReader(fileName))
+            {
+                object obj = ser.Deserialize(reader);
+                CZItoTIFFOptions[] Params = (CZItoTIFFOptions[])obj;
+                reader.Close();
+                return Params;
+            }
         }
 
         /// <summary>
@@ -795,12 +800,14 @@ namespace CZItoTIFFConverter
         public static CZItoTIFFOptions DeserializeOptions(string fileName)
         {
             XmlSerializer ser = new XmlSerializer(typeof(CZItoTIFFOptions));
-            TextReader reader = new StreamReader(fileName);
-            object obj = ser.Deserialize(reader);
-            CZItoTIFFOptions Params = new CZItoTIFFOptions();
-            Params = (CZItoTIFFOptions)obj;
-            reader.Close();
-            return Params;
+            using (TextReader reader = new StreamReader(fileName))
+            {
+                object obj = ser.Deserialize(reader);
+                CZItoTIFFOptions Params = new CZItoTIFFOptions();
+                Params = (CZItoTIFFOptions)obj;
+                reader.Close();
+                return Params;
+            }
         }
 
         public static void SerializeOptions(CZItoTIFFOptions Params, string fileName)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
@@ -138,7 +139,10 @@ namespace CZItoTIFFConverter.Tests
         {
             string folder = NewFolder();
             Directory.CreateDirectory(folder);
-            var converter = new Converter(Sample("brightfield"), folder, false, DisplaySettingsFlags.Never);
+            // A copy, so that no other test's reader holds the file open.
+            string input = Path.Combine(folder, "brightfield.czi");
+            File.Copy(Sample("brightfield"), input);
+            var converter = new Converter(input, folder, false, DisplaySettingsFlags.Never);
             var done = new ManualResetEventSlim();
             converter.Done += (sender, e) => done.Set();
 
@@ -152,6 +156,17 @@ namespace CZItoTIFFConverter.Tests
             Near(200, image.At(30, 10, 0));
             Near(80, image.At(30, 10, 1));
             Near(120, image.At(30, 10, 2));
+            // Every reader has let go of the input.
+            File.Open(input, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+
+            // A failed conversion raises Done with its exception.
+            var failing = new Converter(Path.Combine(folder, "missing.czi"), folder);
+            EventArgs failure = null;
+            failing.Done += (sender, e) => { failure = e; done.Set(); };
+            done.Reset();
+            failing.Convert(true);
+            Assert.True(done.Wait(60000));
+            Assert.IsType<UnhandledExceptionEventArgs>(failure);
         }
     }
 }

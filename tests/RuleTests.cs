@@ -58,6 +58,20 @@ namespace CZItoTIFFConverter.Tests
         }
 
         [Fact]
+        public void NestedChainingKeepsAPageWhoseContinueAddsNothing()
+        {
+            var pages = new CZItoTIFFOptions.TIFFMultiPageList();
+            pages.Pages.Add(SubImageType.x1);
+            pages.Pages.Add(SubImageType.Continue);
+
+            // An image no larger than a tile needs no reduced level.
+            pages.Expand(1000, 800, 2048, 2048, PyramidChain.Nested);
+
+            Assert.Equal(SubImageType.x1, Assert.Single(pages.Pages));
+            Assert.Equal(0, pages.PageProperties[0].numSubIFDs);
+        }
+
+        [Fact]
         public void CheckOptionsGivesEveryReason()
         {
             string created = NewFolder();
