@@ -740,7 +740,6 @@ namespace CZItoTIFFConverter
             {
                 object obj = ser.Deserialize(reader);
                 CZItoTIFFOptions[] Params = (CZItoTIFFOptions[])obj;
-                reader.Close();
                 return Params;
             }
         }
@@ -805,7 +804,6 @@ namespace CZItoTIFFConverter
                 object obj = ser.Deserialize(reader);
                 CZItoTIFFOptions Params = new CZItoTIFFOptions();
                 Params = (CZItoTIFFOptions)obj;
-                reader.Close();
                 return Params;
             }
         }
