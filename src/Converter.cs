@@ -241,24 +241,28 @@ namespace CZItoTIFFConverter
             while(boundsQueue.Count>0)
             {
                 List<Task> thingsToDo=new List<Task>();
+                List<CZIReader> tempReaders = new List<CZIReader>();
 
                 for (int i = 0; i < numWorkers; i++)
                 {
                     if (boundsQueue.Count > 0)
                     {
 
-                        // Each task gets its own reader, so no reader is shared between threads; the
-                        // task disposes it once its file is written.
+                        // Each task gets its own reader, so no reader is shared between threads; it
+                        // is disposed here, like the main reader, once the batch is written.
                         CZIReader tempReader=new CZIReader(fileName);
+                        tempReaders.Add(tempReader);
                         tempReader.MaxReadQueueLenght = MaxReaderQueueLength;
                         // The bounds are copied into a loop-local variable so that each lambda
                         // captures its own value.
                         Zeiss.Micro.Imaging.SubsetBounds tempBounds=boundsQueue.Dequeue();
-                        thingsToDo.Add(Task.Factory.StartNew(() => { CreateTiff(tempReader, tempBounds, splitScenes, applyDisplaySetting); tempReader.Dispose(); }));
+                        thingsToDo.Add(Task.Factory.StartNew(() => CreateTiff(tempReader, tempBounds, splitScenes, applyDisplaySetting)));
                         
                     }
                 }
                 Task.WaitAll(thingsToDo.ToArray());
+                foreach (CZIReader tempReader in tempReaders)
+                    tempReader.Dispose();
             }
 
             reader.Dispose();
