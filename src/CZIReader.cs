@@ -148,9 +148,6 @@ namespace CZItoTIFFConverter
         {
             if (imageDocument == null) return 0;
             if (scene < 0 || scene >= Scenes) return 0;
-            SubsetBounds sceneBounds = new SubsetBounds();
-            sceneBounds.StartS = scene;
-            sceneBounds.SizeS = 1;
 
             int minPosX = int.MaxValue;
             int maxPosX = int.MinValue;
@@ -171,9 +168,6 @@ namespace CZItoTIFFConverter
         {
             if (imageDocument == null) return 0;
             if (scene < 0 || scene >= Scenes) return 0;
-            SubsetBounds sceneBounds = new SubsetBounds();
-            sceneBounds.StartS = scene;
-            sceneBounds.SizeS = 1;
 
             int minPosY = int.MaxValue;
             int maxPosY = int.MinValue;
@@ -192,9 +186,6 @@ namespace CZItoTIFFConverter
         {
             if (imageDocument == null) return 0;
             if (scene < 0 || scene >= Scenes) return 0;
-            SubsetBounds sceneBounds = new SubsetBounds();
-            sceneBounds.StartS = scene;
-            sceneBounds.SizeS = 1;
 
             int minPosX = int.MaxValue;
             var subblockStorage = imageDocument.SubBlocks;
@@ -212,9 +203,6 @@ namespace CZItoTIFFConverter
         {
             if (imageDocument == null) return 0;
             if (scene < 0 || scene >= Scenes) return 0;
-            SubsetBounds sceneBounds = new SubsetBounds();
-            sceneBounds.StartS = scene;
-            sceneBounds.SizeS = 1;
 
             int minPosY = int.MaxValue;
             var subblockStorage = imageDocument.SubBlocks;
@@ -247,7 +235,7 @@ namespace CZItoTIFFConverter
             rectBounds.SizeS = this.Scenes;
 
             var accessor = imageDocument.CreateAccessor(rectBounds);
-            var bitmapSource = BitmapHelper.CreateBitmapSource(accessor, rectBounds, convParams.SrcCZIImageProps.SrcDisplaySetting, convParams. LevelScale);
+            var bitmapSource = BitmapHelper.CreateBitmapSource(accessor, rectBounds, convParams.SrcCZIImageProps.SrcDisplaySetting, convParams.LevelScale);
             return bitmapSource;
         }
         public System.Drawing.Bitmap getTile(int xPos, int yPos, int xSize, int ySize, int channel, int zIndex, int tIndex, ConversionParameters convParams)
@@ -268,22 +256,22 @@ namespace CZItoTIFFConverter
 
             var accessor = imageDocument.CreateAccessor(rectBounds);
 
-            System.Drawing.Bitmap bitmapSource = null;
+            System.Drawing.Bitmap bitmap = null;
             // 8-bit data and the display-setting path are rendered through the display setting;
             // only raw data wider than 8 bits is copied directly.
             if (convParams.SrcCZIImageProps.ApplyDisplaySetting != DisplaySettingsFlags.Never || convParams.SrcCZIImageProps.ComponentBitcount == 8)
             {
                 var bitmapGammaBrightness = BitmapHelper.CreateBitmapSource(accessor, rectBounds, convParams.SrcCZIImageProps.SrcDisplaySetting, convParams.LevelScale);
-                bitmapSource = new System.Drawing.Bitmap(xSize, ySize, convParams.TransferBitmapProps.BmpPixelFormat);
+                bitmap = new System.Drawing.Bitmap(xSize, ySize, convParams.TransferBitmapProps.BmpPixelFormat);
                 if (convParams.TransferBitmapProps.BmpPixelFormat == PixelFormat.Format24bppRgb)
                 {
                     System.Drawing.Imaging.BitmapData bitmapData =
-                    bitmapSource.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmapSource.Size),
+                    bitmap.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmap.Size),
                     System.Drawing.Imaging.ImageLockMode.WriteOnly,
-                    (System.Drawing.Imaging.PixelFormat)convParams.TransferBitmapProps.BmpPixelFormat);
+                    convParams.TransferBitmapProps.BmpPixelFormat);
                     bitmapGammaBrightness.CopyPixels(Int32Rect.Empty, bitmapData.Scan0,
                             bitmapData.Height * bitmapData.Stride, bitmapData.Stride);
-                    bitmapSource.UnlockBits(bitmapData);
+                    bitmap.UnlockBits(bitmapData);
                 }
                 else
                 {
@@ -294,34 +282,32 @@ namespace CZItoTIFFConverter
                         tempBitmap.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, tempBitmap.Size),
                             System.Drawing.Imaging.ImageLockMode.ReadWrite,
                             PixelFormat.Format24bppRgb);
-                    Int32Rect rect = Int32Rect.Empty;
-                    
-                    bitmapGammaBrightness.CopyPixels(rect, tempBitmapData.Scan0,
+                    bitmapGammaBrightness.CopyPixels(Int32Rect.Empty, tempBitmapData.Scan0,
                             tempBitmapData.Height * tempBitmapData.Stride, tempBitmapData.Stride);
 
                     
-                    System.Drawing.Imaging.BitmapData warpData;
+                    System.Drawing.Imaging.BitmapData destData;
 
-                    warpData = bitmapSource.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmapSource.Size),
+                    destData = bitmap.LockBits(new System.Drawing.Rectangle(System.Drawing.Point.Empty, bitmap.Size),
                         System.Drawing.Imaging.ImageLockMode.WriteOnly, 
 
                         convParams.TransferBitmapProps.BmpPixelFormat);
                     byte[] srcbuf = new byte[tempBitmapData.Height * tempBitmapData.Stride];
                     Marshal.Copy(tempBitmapData.Scan0, srcbuf, 0, srcbuf.Length);
-                    byte[] destbuf = new byte[warpData.Height * warpData.Stride];
-                    int destStride = warpData.Stride;
+                    byte[] destbuf = new byte[destData.Height * destData.Stride];
+                    int destStride = destData.Stride;
                     int srcStride = tempBitmapData.Stride;
-                    int rowWidth = warpData.Width;
-                    Parallel.For(0, warpData.Height,
+                    int rowWidth = destData.Width;
+                    Parallel.For(0, destData.Height,
                         row => {
                             for (int col = 0; col < rowWidth; col++)
                                 destbuf[row * destStride + col] = srcbuf[row * srcStride + 3 * col];
                         });
 
                     // Copy the data from the byte array into BitmapData.Scan0.
-                    Marshal.Copy(destbuf, 0, warpData.Scan0, destbuf.Length);
+                    Marshal.Copy(destbuf, 0, destData.Scan0, destbuf.Length);
                     tempBitmap.UnlockBits(tempBitmapData);
-                    bitmapSource.UnlockBits(warpData);
+                    bitmap.UnlockBits(destData);
                     tempBitmap.Dispose();
                 }
                 bitmapGammaBrightness = null;
@@ -329,8 +315,8 @@ namespace CZItoTIFFConverter
             }
             else
             {
-                bitmapSource = new System.Drawing.Bitmap(xSize, ySize, convParams.TransferBitmapProps.BmpPixelFormat);
-                System.Drawing.Imaging.BitmapData bitmapData = bitmapSource.LockBits(new System.Drawing.Rectangle(0, 0, xSize, ySize),
+                bitmap = new System.Drawing.Bitmap(xSize, ySize, convParams.TransferBitmapProps.BmpPixelFormat);
+                System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, xSize, ySize),
                     System.Drawing.Imaging.ImageLockMode.WriteOnly, convParams.TransferBitmapProps.BmpPixelFormat);
                 Int32Rect ImageRect = new Int32Rect(xPos, yPos, xSize, ySize);
                 Int32Rect BufferRect = new Int32Rect(0, 0, xSize, ySize);
@@ -345,7 +331,7 @@ namespace CZItoTIFFConverter
                 accessor.MakeSpace(3);
                 accessor.Dispose();
 
-                bitmapSource.UnlockBits(bitmapData);
+                bitmap.UnlockBits(bitmapData);
                 bitmapData = null;
 
             }
@@ -360,7 +346,7 @@ namespace CZItoTIFFConverter
                 Reopen();
                 Thread.Sleep(1000);
             }
-            return bitmapSource;
+            return bitmap;
         }
     }
 
