@@ -92,7 +92,6 @@ namespace CZItoTIFFConverter
             public CZIImageProps(ImageDocument imageDocument, SubsetBounds bounds, DisplaySettingsFlags useDisplaySetting)
             {
                 ApplyDisplaySetting = useDisplaySetting;
-                SrcDisplaySetting = new DisplaySetting();
                 SrcDisplaySetting = imageDocument.Metadata.DisplaySetting.Clone();
                 SrcPixelType = imageDocument.SubBlocks.GetSubset(bounds).PixelType;
                 // Component width per sample: Gray8 is 8 bits, Gray16 and Bgr48 are 16, float

@@ -151,14 +151,14 @@ namespace CZItoTIFFConverter
             writer.MaxWriteQueueLenght = MaxWriterQueueLength;
             TileQueue writeQ = new TileQueue(writer);
             Bitmap bmp=null;
-            bool doRead = false;
+            bool skipRead = false;
             int i, j, xPos, yPos;
             TileQueue.QueueMember tempWQ;
             for (i=0;i< rows;i++)
             {
                 for (j=0;j<cols;j++)
                 {
-                    if(!doRead) // we have to read
+                    if(!skipRead) // we have to read
                     {
                         xPos = basex + j * tileSize;
                         yPos = basey + i * tileSize;
@@ -194,8 +194,6 @@ namespace CZItoTIFFConverter
             writeQ.AllTilesAdded();
 
 
-            Stopwatch stopWatch = new Stopwatch();
-            stopWatch.Start();
             // The file is closed only after the consumer has written every tile. It is polled
             // every 5 s at most, and a failure of the consumer is thrown here.
             while ((writeQ.Tiles.Count > 0) || (!writeQ.AllWritten))
@@ -203,8 +201,6 @@ namespace CZItoTIFFConverter
                 writeQ.Consumer.Wait(5000);
             }
             writer.Close();
-            stopWatch.Stop();
-            TimeSpan ts = stopWatch.Elapsed;
         }
 
         private void InternalConvert()

@@ -24,14 +24,9 @@ namespace CZItoTIFFConverter
 
         public TiffWriter(int xSize, int ySize, int tileWidth, int tileHeight, TiffPixelType pixelType, string fileName)
         {
-
-
-            int width = xSize;
-            int height = ySize;
-
             output = Tiff.Open(fileName, "w");
-            output.SetField(TiffTag.IMAGEWIDTH, width);
-            output.SetField(TiffTag.IMAGELENGTH, height);
+            output.SetField(TiffTag.IMAGEWIDTH, xSize);
+            output.SetField(TiffTag.IMAGELENGTH, ySize);
                        
             // JPEG at quality 75 is used only for 8-bit samples. 16-bit samples use lossless LZW.
             switch(pixelType)
