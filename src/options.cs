@@ -160,7 +160,7 @@ namespace CZItoTIFFConverter
             {
                 Chain = ChainType;
 
-                TIFFSubPageProperties labelorpreview = null;
+                TIFFSubPageProperties newProperties = null;
 
                 //List of subpagesizes for building unified TIFF structures
                 if (PageProperties == null)
@@ -176,10 +176,10 @@ namespace CZItoTIFFConverter
                 // whatever the chain setting.
                 if (Pages.Count == 1)
                 {
-                    labelorpreview = new TIFFSubPageProperties();
-                    labelorpreview.isDownscaled = false;
-                    labelorpreview.numSubIFDs = 0;
-                    PageProperties.Add(labelorpreview);
+                    newProperties = new TIFFSubPageProperties();
+                    newProperties.isDownscaled = false;
+                    newProperties.numSubIFDs = 0;
+                    PageProperties.Add(newProperties);
                     return;
                 }
 
@@ -195,10 +195,10 @@ namespace CZItoTIFFConverter
                     if (Pages[i] == SubImageType.Label || Pages[i] == SubImageType.SlidePreview)
                     {
                         newList.Pages.Add(Pages[i]);
-                        labelorpreview = new TIFFSubPageProperties();
-                        labelorpreview.isDownscaled = false;
-                        labelorpreview.numSubIFDs = 0;
-                        PageProperties.Add(labelorpreview);
+                        newProperties = new TIFFSubPageProperties();
+                        newProperties.isDownscaled = false;
+                        newProperties.numSubIFDs = 0;
+                        PageProperties.Add(newProperties);
                         continue;
                     }
 
@@ -223,10 +223,10 @@ namespace CZItoTIFFConverter
                             {
                                 fillPyramid = getNextSize(fillPyramid);
                                 newList.Pages.Add(fillPyramid);
-                                labelorpreview = new TIFFSubPageProperties();
-                                labelorpreview.isDownscaled = false;
-                                labelorpreview.numSubIFDs = 0;
-                                PageProperties.Add(labelorpreview);
+                                newProperties = new TIFFSubPageProperties();
+                                newProperties.isDownscaled = false;
+                                newProperties.numSubIFDs = 0;
+                                PageProperties.Add(newProperties);
                             }
                             testForFullScale = false;
                         }
@@ -234,10 +234,10 @@ namespace CZItoTIFFConverter
                     }
 
                     newList.Pages.Add(Pages[i]);
-                    labelorpreview = new TIFFSubPageProperties();
-                    labelorpreview.isDownscaled = false;
-                    labelorpreview.numSubIFDs = 0;
-                    PageProperties.Add(labelorpreview);
+                    newProperties = new TIFFSubPageProperties();
+                    newProperties.isDownscaled = false;
+                    newProperties.numSubIFDs = 0;
+                    PageProperties.Add(newProperties);
 
                     // Remember this size so that a following Continue can extend the pyramid from
                     // it.
@@ -561,7 +561,6 @@ namespace CZItoTIFFConverter
             PageList = other.PageList;
             TileSize = other.TileSize;
             PyramidChaining = other.PyramidChaining;
-            PageList = other.PageList;
         }
     }
 
@@ -802,8 +801,7 @@ namespace CZItoTIFFConverter
             using (TextReader reader = new StreamReader(fileName))
             {
                 object obj = ser.Deserialize(reader);
-                CZItoTIFFOptions Params = new CZItoTIFFOptions();
-                Params = (CZItoTIFFOptions)obj;
+                CZItoTIFFOptions Params = (CZItoTIFFOptions)obj;
                 return Params;
             }
         }
